@@ -9,7 +9,7 @@ internal class Program {
     /// <summary>Creates the loopback listener and forwards each TCP client to wss-server.</summary>
     private static async Task Main(string[] args) {
         using var shutdown = new CancellationTokenSource();
-        Uri remote = new("wss://relay.host.example/ws");
+        Uri remote = new(Environment.GetEnvironmentVariable("MITETEC_RELAY") ?? "wss://relay.host.example/ws");
         // Setting e.Cancel keeps the process alive after Ctrl+C, so the shutdown token stops the
         // accept loop and the finally blocks still run.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; shutdown.Cancel(); };
@@ -53,7 +53,7 @@ internal class Program {
                     linked.CancelAfter(TimeSpan.FromSeconds(10));
                     // The addresses are only logged, because ConnectAsync resolves the host
                     // itself.
-                    IPAddress[] addresses = await Dns.GetHostAddressesAsync("relay.host.example", linked.Token);
+                    IPAddress[] addresses = await Dns.GetHostAddressesAsync(remote.DnsSafeHost, linked.Token);
                     Session($"DNS {string.Join(",", addresses.Select(address => address.AddressFamily))}");
                     // A null proxy makes the WebSocket connect directly, ignoring any system
                     // proxy.

@@ -56,6 +56,21 @@ internal static partial class WssRelay {
                 trace?.Invoke($"WSS -> TCP {result.Count} bytes");
             }
         }
+        // Only reads: collects each direction's 3-byte opening header (command, big-endian length),
+        // which may come split over several reads, and traces both once.
+        void Proto(byte[] buffer, int count, bool outgoing) {
+            lock (requestHeader) {
+                if (keyReported) return;
+                byte[] header = outgoing ? requestHeader : responseHeader;
+                ref int held = ref outgoing ? ref requestCount : ref responseCount;
+                int take = Math.Min(header.Length - held, count);
+                Array.Copy(buffer, 0, header, held, take);
+                held += take;
+                if (requestCount < 3 || responseCount < 3) return;
+                keyReported = true;
+                trace?.Invoke($"KEY request cmd={requestHeader[0]} len={requestHeader[1] << 8 | requestHeader[2]} response cmd={responseHeader[0]} len={responseHeader[1] << 8 | responseHeader[2]}");
+            }
+        }
     }
 
     /// <summary>
