@@ -61,6 +61,7 @@ public class LauncherTests(Stand stand) : IDisposable {
         Assert.Equal(1, launcher.Exit());
         Assert.Contains("Không thể kết nối máy chủ trò chơi.", launcher.Output);
         Assert.Contains("launcher failed type=IOException", Log);
+        Assert.DoesNotContain("bridge started", Log);
         Assert.DoesNotContain("game started", Log);
     }
 
