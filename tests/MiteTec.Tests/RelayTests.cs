@@ -38,7 +38,7 @@ public class RelayTests(Stand stand) {
     public void A_taken_port_fails_the_listener_with_exit_code_1() {
         using TcpListener taken = new(IPAddress.Loopback, 14445);
         taken.Start();
-        using Run relay = new(Path.Combine(Stand.Bin, "MiteTec-WSS-Bridge"), new() { ["MITETEC_RELAY"] = stand.Url });
+        using Run relay = Relay(stand.Url);
         Assert.Equal(1, relay.Exit());
         Assert.Contains("LISTENER FAILED AddressAlreadyInUse", relay.Output);
     }
@@ -95,8 +95,10 @@ public class RelayTests(Stand stand) {
         app.Dispose();
     }
 
+    private static Run Relay(string url) => new(Path.Combine(Stand.Bin, "MiteTec-WSS-Bridge"), new() { ["MITETEC_RELAY"] = url });
+
     private static Run StartRelay(string url) {
-        Run relay = new(Path.Combine(Stand.Bin, "MiteTec-WSS-Bridge"), new() { ["MITETEC_RELAY"] = url });
+        Run relay = Relay(url);
         relay.WaitFor("LISTEN 127.0.0.1:14445");
         return relay;
     }
