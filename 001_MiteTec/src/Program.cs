@@ -70,7 +70,7 @@ internal class Program {
                     Session("STOP " + (ws.CloseStatus == null ? ws.State.ToString() : $"{ws.CloseStatus} {ws.CloseStatusDescription}"));
                     // Closing is capped at 2 seconds and its errors are ignored, so the TCP close
                     // and the DONE log always follow.
-                    try { using CancellationTokenSource close = new(TimeSpan.FromSeconds(2)); if (ws.State == WebSocketState.Open) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", close.Token); } catch { }
+                    try { using CancellationTokenSource close = new(TimeSpan.FromSeconds(2)); if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", close.Token); } catch { }
                     tcp.Close();
                     Session("DONE");
                 }

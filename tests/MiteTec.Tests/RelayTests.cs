@@ -62,6 +62,20 @@ public class RelayTests(Stand stand) {
     }
 
     [Fact]
+    public async Task A_close_from_the_relay_server_is_answered_with_a_close() {
+        using HttpListener http = new();
+        string url = $"http://127.0.0.1:{Stand.FreePort()}/ws/";
+        http.Prefixes.Add(url);
+        http.Start();
+        using Run relay = StartRelay("ws" + url[4..]);
+        using TcpClient client = Client();
+        using WebSocket server = (await (await http.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+        await server.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "tcp closed", default);
+        Assert.Equal(WebSocketMessageType.Close, (await server.ReceiveAsync(new byte[1], default)).MessageType);
+        relay.WaitFor("STOP NormalClosure tcp closed");
+    }
+
+    [Fact]
     public async Task A_text_frame_ends_the_session_with_an_IOException() {
         (NetworkStream tcp, NetworkStream app) = Pair();
         (WebSocket ws, WebSocket server) = WebSockets();
