@@ -6,10 +6,10 @@ set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 mkdir -p "$1"
 dir=$(cd "$1" && pwd)
-dotnet publish "$root/002_Launcher/src" -o "$dir" --nologo -v q
+dotnet publish "$root/src/MiteTec.Launcher" -o "$dir" --nologo -v q
 gcc -shared -fPIC -o "$dir/user32.dll" "$root/stubs/native/user32.c"
 gcc -shared -fPIC -o "$dir/iphlpapi.dll" "$root/stubs/native/iphlpapi.c"
-dotnet publish "$root/001_MiteTec/src" -o "$dir/runtime" --nologo -v q
+dotnet publish "$root/src/MiteTec-WSS-Bridge" -o "$dir/runtime" --nologo -v q
 cp "$dir/runtime/MiteTec-WSS-Bridge" "$dir/runtime/MiteTec-WSS-Bridge.exe"
 dotnet publish "$root/stubs/game" -o "$dir/GameCore" --nologo -v q
 cp "$dir/GameCore/game" "$dir/GameCore/DragonBoy.exe"
