@@ -22,7 +22,7 @@ internal class Program {
             // The 8 is the pending-connection backlog. The live-session limit is enforced
             // separately in the accept loop.
             listener.Start(8);
-            Trace($"LISTEN 127.0.0.1:{14445}");
+            Trace("LISTEN 127.0.0.1:14445");
             while (!shutdown.IsCancellationRequested) {
                 TcpClient client = await listener.AcceptTcpClientAsync(shutdown.Token);
                 // Count covers only live sessions, because finished ones are removed. Over the

@@ -2,7 +2,7 @@ using System.Net.WebSockets;
 
 namespace MiteTec;
 
-internal static partial class WssRelay {
+internal static class WssRelay {
     /// <summary>Relays raw session bytes: TCP<->binary frames, WSS<->TCP.</summary>
     public static async Task RunAsync(Stream tcp, WebSocket ws, CancellationToken token, Action<string>? trace = null) {
         using CancellationTokenSource session = CancellationTokenSource.CreateLinkedTokenSource(token);
