@@ -39,10 +39,10 @@ static class Program
                 File.Move(logPath,logPath+".previous",true);
             Log($"launcher started PID={Environment.ProcessId} version={typeof(Program).Assembly.GetName().Version}");
             string directory=AppContext.BaseDirectory,
-            source=Path.Combine(directory,"runtime","MiteTec-WSS-Bridge.exe"),
+            bridgeExe=Path.Combine(directory,"runtime","MiteTec-WSS-Bridge.exe"),
             gameDir=Path.Combine(directory,"GameCore"),
             gameExe=Path.Combine(gameDir,"DragonBoy.exe");
-            if(!File.Exists(source)||!File.Exists(gameExe)||!Directory.Exists(Path.Combine(gameDir,"DragonBoy_Data")))
+            if(!File.Exists(bridgeExe)||!File.Exists(gameExe)||!Directory.Exists(Path.Combine(gameDir,"DragonBoy_Data")))
                 throw new FileNotFoundException("Release is incomplete.");
             // The save folder sits in LocalLow, a sibling of LocalApplicationData, so the path
             // goes up one level before descending.
@@ -52,11 +52,11 @@ static class Program
             Log("server configuration initialized 127.0.0.1:14445");
             // A relay already listening on the port is reused but never owned, so cleanup leaves
             // it running.
-            int? reusablePid=FindBridge(source);
+            int? reusablePid=FindBridge(bridgeExe);
             if(reusablePid is null)
             {
-                var info=new ProcessStartInfo(source)
-                {WorkingDirectory=Path.GetDirectoryName(source)!,UseShellExecute=false,CreateNoWindow=true,
+                var info=new ProcessStartInfo(bridgeExe)
+                {WorkingDirectory=Path.GetDirectoryName(bridgeExe)!,UseShellExecute=false,CreateNoWindow=true,
                     WindowStyle=ProcessWindowStyle.Hidden,
                     RedirectStandardOutput=true,RedirectStandardError=true};
                 bridge=new Process{StartInfo=info};
@@ -75,17 +75,17 @@ static class Program
             while(timer.Elapsed<TimeSpan.FromSeconds(15))
             {
                 if(bridge?.HasExited==true) throw new IOException("Bridge exited before ready.");
-                int? listener=FindBridge(source);
+                int? listenerPid=FindBridge(bridgeExe);
                 // When this launcher started the relay, only its own PID counts as ready, not
                 // another copy that won the port.
-                if(listener is not null&&(bridge is null||listener==bridge.Id))
+                if(listenerPid is not null&&(bridge is null||listenerPid==bridge.Id))
                 {
                     using var check=new TcpClient();
                     using var timeout=new CancellationTokenSource(500);
                     try{check.ConnectAsync(System.Net.IPAddress.Loopback,14445,
                         timeout.Token).AsTask().GetAwaiter().GetResult();ready=true;}
                     catch(Exception ex)when(ex is SocketException or OperationCanceledException){}
-                    if(ready){Log($"local listener ready 127.0.0.1:14445 PID={listener}");break;}
+                    if(ready){Log($"local listener ready 127.0.0.1:14445 PID={listenerPid}");break;}
                 }
                 Thread.Sleep(100);
             }

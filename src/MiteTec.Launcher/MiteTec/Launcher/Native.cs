@@ -21,13 +21,13 @@ internal static class Native
         int size=0;
         // The first call passes a null buffer to obtain the required size; any result other than
         // insufficient-buffer is treated as failure.
-        uint result2=GetExtendedTcpTable(0,ref size,false,2,3,0);
-        if(result2!=0x7A)throw new IOException("Cannot size listener table.");
+        uint status=GetExtendedTcpTable(0,ref size,false,2,3,0);
+        if(status!=0x7A)throw new IOException("Cannot size listener table.");
         IntPtr buffer=Marshal.AllocHGlobal(size);
         try
         {
-            result2=GetExtendedTcpTable(buffer,ref size,false,2,3,0);
-            if(result2!=0)throw new IOException("Cannot inspect listener ownership.");
+            status=GetExtendedTcpTable(buffer,ref size,false,2,3,0);
+            if(status!=0)throw new IOException("Cannot inspect listener ownership.");
             int count=Marshal.ReadInt32(buffer);
             for(int i=0;i<count;i++)
             {
